@@ -86,6 +86,15 @@ namespace ucplugin.devicemanager
         static extern int resetdevice();
         #endregion
 
+        /// <summary>
+        /// The device changes that the native library reports through the PNP callback.
+        /// </summary>
+        public enum PNPEventType
+        {
+            DEVICE_ARRIVAL = 0x8000,
+            DEVICE_REMOVED = 0x8004
+        }
+
         #region Callback methods
         /// <summary>
         /// The callbacks are declared StdCall, while the exported functions are Cdecl. Both

@@ -236,7 +236,7 @@ namespace ucplugin.lync
             RaiseContextDataReceivedEvent(this, new ContextDataEventArgs(obj));
         }
 
-        private void OnReinitContext()
+        public void OnReinitContext()
         {
             // send initial data
             try
@@ -281,7 +281,7 @@ namespace ucplugin.lync
 
             try
             {
-                if (conversationInfo.Conversation != null && conversationInfo.Conversation.State == Microsoft.Lync.Model.Conversation.ConversationState.Established)
+                if (conversationInfo.Conversation != null && conversationInfo.Conversation.State == Microsoft.Lync.Model.Conversation.ConversationState.Active)
                 {
                     Dictionary<ContextType, object> dictionary = new Dictionary<ContextType, object>();
                     dictionary.Add(ContextType.ApplicationId, AppId);
@@ -412,7 +412,7 @@ namespace ucplugin.lync
             {
                 // Sending is only attempted on an established conversation; otherwise nothing is
                 // queued and false is returned.
-                if (conversationInfo.Conversation != null && conversationInfo.Conversation.State == Microsoft.Lync.Model.Conversation.ConversationState.Established)
+                if (conversationInfo.Conversation != null && conversationInfo.Conversation.State == Microsoft.Lync.Model.Conversation.ConversationState.Active)
                 {
                     conversationInfo.Conversation.BeginSendContextData(AppId,
                     "text/plain", message, ar =>

@@ -44,8 +44,7 @@ namespace ucplugin.lync
         /// </summary>
         private static System.Timers.Timer supportFECChangedTimer = new System.Timers.Timer(1500.0);
         /// <summary>
-        /// Polls the window's fullscreen state every 10 s. The Elapsed handler is not attached in
-        /// this class.
+        /// Polls the window's fullscreen state every 10 s while the watcher is enabled.
         /// </summary>
         private static System.Timers.Timer fullscreenWatcherTimer = new System.Timers.Timer(10*1000.0);
         private ClientWrapper clientWrapper;
@@ -178,6 +177,7 @@ namespace ucplugin.lync
             try
             {
                 supportFECChangedTimer.Elapsed += new ElapsedEventHandler(supportFECChangedTimer_Elapsed);
+                fullscreenWatcherTimer.Elapsed += new ElapsedEventHandler(fullscreenWatcherTimer_Elapsed);
 
                 if (Client != null)
                 {
@@ -484,6 +484,7 @@ namespace ucplugin.lync
             // The timers are static and shared by all instances, so only this instance's handler
             // is removed and the timer itself keeps existing.
             supportFECChangedTimer.Elapsed -= supportFECChangedTimer_Elapsed;
+            fullscreenWatcherTimer.Elapsed -= fullscreenWatcherTimer_Elapsed;
 
             //call clientWrapper finalizer
             try

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ucplugin
+{
+    public partial class App : Application
+    {
+    }
+}
