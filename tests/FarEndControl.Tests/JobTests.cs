@@ -238,6 +238,10 @@ public class JobTests
             Assert.Equal(ClientState.SignedIn, h.Manager.GetClientState());
             Assert.Same(again, h.Manager.GetActiveConversationInfo().Conversation);
             Assert.Single(again.GetSentInitialContexts());
+
+            h.Clear();
+            h.Client.SignOut();
+            Assert.True(h.Has("ShowWindowChanged:False"));
         }
     }
 
