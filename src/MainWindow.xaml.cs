@@ -784,11 +784,10 @@ namespace ucplugin
             try
             {
                 bool showNotification = false;
-                // A null info throws here and is only logged, so neither the tooltip nor the
-                // balloon is updated when no conversation is active.
+                // Without an active conversation only the tooltip is updated, with no balloon.
                 ConversationInfo info = lyncPlugin.GetActiveConversationInfo();
 
-                if (info.IsInVideoConversation())
+                if (null != info && info.IsInVideoConversation())
                 {
                     showNotification = true;
                 }

@@ -407,7 +407,8 @@ namespace ucplugin.devicemanager
         }
 
         /// <summary>
-        /// Detaches the timer handler, drops the devices and uninitializes the native layer.
+        /// Detaches the timer handler, drops the devices, uninitializes the native layer and then
+        /// releases the timer.
         /// </summary>
         public void Dispose()
         {
@@ -415,6 +416,7 @@ namespace ucplugin.devicemanager
             reenumTimer.Elapsed -= reenumTimer_Elapsed;
             deviceList.Clear();
             FarEndControlWrapper.Uninitialize();
+            reenumTimer.Dispose();
 
             bDisposed = true;
             Log.Write("[DeviceManagerWrapper::Dispose]", Log.LOGTYPE.Info);
@@ -489,7 +491,10 @@ namespace ucplugin.devicemanager
                     // Stop followed by Start restarts the 1.1 s window, so enumeration waits until
                     // arrivals stop coming.
                     reenumTimer.Stop();
-                    deviceIdList.Add(deviceId);
+                    lock (pnpCallbackLock)
+                    {
+                        deviceIdList.Add(deviceId);
+                    }
                     reenumTimer.Start();
                     break;
                 }
@@ -525,7 +530,14 @@ namespace ucplugin.devicemanager
                 string dname = "";
                 int dpid = 0;
 
-                foreach (int deviceId in deviceIdList)
+                // Arrivals may be queued meanwhile, so the ids are walked from a copy.
+                int[] queuedIds;
+                lock (pnpCallbackLock)
+                {
+                    queuedIds = deviceIdList.ToArray();
+                }
+
+                foreach (int deviceId in queuedIds)
                 {
                     removeDeviceIdList.Add(deviceId);
                     if (FarEndControlWrapper.GetCameraInfoById(deviceId, ref dname, ref dpid))
@@ -560,9 +572,12 @@ namespace ucplugin.devicemanager
 
                 if (removeDeviceIdList.Count > 0)
                 {
-                    foreach (int deviceId in removeDeviceIdList)
+                    lock (pnpCallbackLock)
                     {
-                        deviceIdList.Remove(deviceId);
+                        foreach (int deviceId in removeDeviceIdList)
+                        {
+                            deviceIdList.Remove(deviceId);
+                        }
                     }
                 }
             }
@@ -794,8 +809,9 @@ namespace ucplugin.devicemanager
 
             /// <summary>
             /// Picks the first device whose keyword occurs inside the given name, or else whose
-            /// name equals it exactly. The previous default is cleared first, so a failed match
-            /// leaves no default. A null name throws.
+            /// name equals it exactly; a device without a keyword is taken by its name alone. The
+            /// previous default is cleared first, so a failed match leaves no default. A null name
+            /// throws.
             /// </summary>
             public bool SetDefaultDeviceName(string name)
             {
@@ -807,7 +823,7 @@ namespace ucplugin.devicemanager
                     {
                         foreach (Device d in list)
                         {
-                            if (name.Contains(d.DeviceKeyword))
+                            if (!string.IsNullOrEmpty(d.DeviceKeyword) && name.Contains(d.DeviceKeyword))
                             {
                                 Log.Write("[DeviceList::SetDefaultDeviceName] - Set default device to: " + name, Log.LOGTYPE.Info);
                                 defaultDevice = d;
@@ -1141,20 +1157,26 @@ namespace ucplugin.devicemanager
             }
 
             /// <summary>
-            /// Steps zoom out every 125 ms until stopped or until ZMin is reached. The default
-            /// device is read on every pass, so it must not become null while the loop runs.
+            /// Steps zoom out every 125 ms until stopped or until ZMin is reached. The loop keeps
+            /// to the default device it started with, even if the default is reset meanwhile, and
+            /// does nothing if there was none by then.
             /// </summary>
             void DeviceList_StartZoomOut()
             {
                 int zPos = 0;
-                FarEndControlWrapper.GetZoom(defaultDevice.DeviceId, ref zPos);
+                Device device = defaultDevice;
+                if (device == null)
+                {
+                    return;
+                }
+                FarEndControlWrapper.GetZoom(device.DeviceId, ref zPos);
                 Log.Write("[DeviceList::DeviceList_StartZoomOut] zPos:" + zPos, Log.LOGTYPE.Debug);
                 while (zoomOut)
                 {
-                    zPos = ZoomPos(zPos, defaultDevice.ZMin, defaultDevice.ZMax, defaultDevice.ZStep, false);
-                    defaultDevice.ZPos = zPos;
-                    FarEndControlWrapper.SetZoom(defaultDevice.DeviceId, zPos);
-                    if (zPos <= defaultDevice.ZMin)
+                    zPos = ZoomPos(zPos, device.ZMin, device.ZMax, device.ZStep, false);
+                    device.ZPos = zPos;
+                    FarEndControlWrapper.SetZoom(device.DeviceId, zPos);
+                    if (zPos <= device.ZMin)
                     {
                         Log.Write("[DeviceList::DeviceList_StartZoomOut] Will break", Log.LOGTYPE.Debug);
                         break;
@@ -1168,20 +1190,26 @@ namespace ucplugin.devicemanager
              
             /// <summary>
             /// Steps zoom in every 125 ms until stopped or until ZMax is reached. SetZoom results
-            /// are ignored, so a failing camera keeps looping until the stop request arrives.
+            /// are ignored, so a failing camera keeps looping until the stop request arrives. As
+            /// when zooming out, the loop keeps to the default device it started with.
             /// </summary>
             void DeviceList_StartZoomIn()
             {
                 int zPos = 0;
-                FarEndControlWrapper.GetZoom(defaultDevice.DeviceId, ref zPos);
+                Device device = defaultDevice;
+                if (device == null)
+                {
+                    return;
+                }
+                FarEndControlWrapper.GetZoom(device.DeviceId, ref zPos);
                 Log.Write("[DeviceList::DeviceList_StartZoomIn] zPos:" + zPos, Log.LOGTYPE.Debug);
 
                 while (zoomIn)
                 {
-                    zPos = ZoomPos(zPos, defaultDevice.ZMin, defaultDevice.ZMax, defaultDevice.ZStep, true);
-                    defaultDevice.ZPos = zPos;
-                    FarEndControlWrapper.SetZoom(defaultDevice.DeviceId, zPos);
-                    if (zPos >= defaultDevice.ZMax)
+                    zPos = ZoomPos(zPos, device.ZMin, device.ZMax, device.ZStep, true);
+                    device.ZPos = zPos;
+                    FarEndControlWrapper.SetZoom(device.DeviceId, zPos);
+                    if (zPos >= device.ZMax)
                     {
                         Log.Write("[DeviceList::DeviceList_StartZoomIn] Will break", Log.LOGTYPE.Debug);
                         break;

@@ -291,10 +291,9 @@ namespace ucplugin.lync
                     Log.Info("[ContextDataWrapper::SendInitialContextMessage] - Will send initial context");
                     conversationInfo.Conversation.BeginSendInitialContext(dictionary, ar =>
                     {
-                        // Completes with EndSendContextData although the send began with
-                        // BeginSendInitialContext; exceptions thrown here occur on the callback
-                        // thread and bypass the surrounding catch.
-                        conversationInfo.Conversation.EndSendContextData(ar);
+                        // Exceptions thrown here occur on the callback thread and bypass the
+                        // surrounding catch.
+                        conversationInfo.Conversation.EndSendInitialContext(ar);
                     }, null);
                 }
                 else
@@ -310,9 +309,9 @@ namespace ucplugin.lync
             catch (Exception e)
             {
                 Log.Error(String.Format("[Will throw::SendInitialContextMessage] - >>Message:{0},>>StackTrace:{1},>>InnerException:{2}", e.Message, e.StackTrace, e.InnerException));
-                // An exact match on this text is how an unsupported conference call is detected;
-                // it is sensitive to wording and locale of the SDK message.
-                if (e.Message == "Specified method is not supported")
+                // This text in the message is how an unsupported conference call is detected; it
+                // is sensitive to wording and locale of the SDK message.
+                if (e.Message.Contains("Specified method is not supported"))
                 {
                     IsGroupCallException = true; // Conference call is unsupported
                 }
@@ -428,8 +427,7 @@ namespace ucplugin.lync
             catch (Exception e)
             {
                 Log.Error(String.Format("[ContextDataWrapper::SendContextData] - >>Message:{0}, >>StackTrace:{1}, >>InnerException:{2},  >>Message:{3}", e.Message, e.StackTrace, e.InnerException, message));
-                // Uses Contains here but equality in SendInitialContextMessage, so the two paths
-                // may disagree on the same error.
+                // The same check as in SendInitialContextMessage.
                 if (e.Message.Contains("Specified method is not supported"))
                 {
                     IsGroupCallException = true; // Conference call is unsupported

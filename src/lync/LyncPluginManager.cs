@@ -189,14 +189,13 @@ namespace ucplugin.lync
                 ucplugin.logging.Log.Write("[LyncPluginManager::initialize] - whilesubscribing for events - " + e1.Message, ucplugin.logging.Log.LOGTYPE.Error);
             }
 
-            // Initialized is set even when some of the steps above failed and only logged. If the
-            // device manager could not be built, the next line throws on a null deviceManager.
+            // Initialized is set even when some of the steps above failed and only logged.
             this.Initialized = true;
 
             // With a remote-toggle device, RemoteToggleInitialized stays false until the device
-            // answers with its LOCAL or REMOTE status. Without one there is nothing to wait for,
-            // so it is set at once.
-            if (deviceManager.SupportRemoteToggle())
+            // answers with its LOCAL or REMOTE status. Without one, or without a device manager,
+            // there is nothing to wait for, so it is set at once.
+            if (null != deviceManager && deviceManager.SupportRemoteToggle())
             {
                 GetFarEndControlStatus();
             }
@@ -345,7 +344,7 @@ namespace ucplugin.lync
         }
         public bool IsSupportedCamera()
         {
-            return this.deviceManager.IsSupportedCamera();
+            return null != deviceManager && this.deviceManager.IsSupportedCamera();
         }
         /// <summary>
         /// A null handler is ignored, so callers can pass one without checking it.
@@ -802,13 +801,12 @@ namespace ucplugin.lync
             ucplugin.logging.Log.Write("[LyncPluginManager::deviceManager_DeviceStateChanged] - " + state.ToString(), ucplugin.logging.Log.LOGTYPE.Info);
 
             string defaultCameraName = this.clientWrapper.GetDefaultVideoDeviceName();
-            // When the name is null, the else branch still reads its Length and throws; that
-            // exception is not caught here.
+            // A null or empty name means the client has no camera.
             if (null != defaultCameraName && defaultCameraName.Length > 0)
             {
                 deviceManager.SetDefaultDeviceName(defaultCameraName);
             }
-            else if (defaultCameraName.Length == 0)
+            else
             {
                 deviceManager.ResetDefaultDevice();
                 conversationInfo_ShowWindowChanged(false);
@@ -964,14 +962,15 @@ namespace ucplugin.lync
             RaiseOnUpdateToggleEvent(); 
         }
         /// <summary>
-        /// Throws if there is no active conversation while a subscriber exists. The second argument
-        /// is always false here.
+        /// Without an active conversation the toggle is disabled. The second argument is always
+        /// false here.
         /// </summary>
         public void RaiseOnUpdateToggleEvent()
         {
             if (UpdateToggleEvent != null)
             {
-                bool enableRemoteToggle = GetActiveConversationInfo().IsRemoteUserSupportFEC;
+                ConversationInfo conversationInfo = GetActiveConversationInfo();
+                bool enableRemoteToggle = null != conversationInfo && conversationInfo.IsRemoteUserSupportFEC;
                 ucplugin.logging.Log.Write("[LyncPluginManager::RaiseOnUpdateToggleEvent] :" + enableRemoteToggle.ToString(), ucplugin.logging.Log.LOGTYPE.Info);
                 UpdateToggleEvent(enableRemoteToggle, false);
             }
@@ -1690,7 +1689,7 @@ namespace ucplugin.lync
         }
         public bool IsDeviceSupportRemoteToggle()
         {
-            return deviceManager.SupportRemoteToggle();
+            return null != deviceManager && deviceManager.SupportRemoteToggle();
         }
         /// <summary>
         /// EndInvoke is needed after BeginInvoke to release the async call and pass on any

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Xml.Serialization;
@@ -14,6 +15,10 @@ namespace ucplugin.util
     /// </summary>
     public class Serializer
     {
+        // This XmlSerializer constructor builds a new serializer assembly on every call, so one
+        // serializer is kept per set of extra types.
+        private static Dictionary<string, XmlSerializer> serializers = new Dictionary<string, XmlSerializer>();
+
         public static string Serialize(object obj)
         {
             string retVal = null;
@@ -39,7 +44,8 @@ namespace ucplugin.util
 
         /// <summary>
         /// The extra types are passed to the serializer as known derived types, so subclasses held
-        /// in ContextDataMessage members can be written.
+        /// in ContextDataMessage members can be written. The serializer is built once for each set
+        /// of types.
         /// </summary>
         public static string Serialize(object obj, Type[] types)
         {
@@ -48,7 +54,16 @@ namespace ucplugin.util
             {
                 using (StringWriter sWriter = new StringWriter())
                 {
-                    XmlSerializer serializer = new XmlSerializer(typeof(ContextDataMessage), types);
+                    XmlSerializer serializer;
+                    string key = types == null ? "" : string.Join(";", Array.ConvertAll(types, t => t.AssemblyQualifiedName));
+                    lock (serializers)
+                    {
+                        if (!serializers.TryGetValue(key, out serializer))
+                        {
+                            serializer = new XmlSerializer(typeof(ContextDataMessage), types);
+                            serializers.Add(key, serializer);
+                        }
+                    }
 
                     serializer.Serialize(sWriter, obj);
                     retVal = sWriter.ToString();

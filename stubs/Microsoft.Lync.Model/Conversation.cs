@@ -212,7 +212,7 @@ namespace Microsoft.Lync.Model.Conversation
                 sentInitialContexts.Add(sent);
             }
             Raise(InitialContextSent, sent);
-            return Complete(callback, state);
+            return Complete(callback, state, true);
         }
 
         public IAsyncResult BeginSendContextData(string applicationId, string contentType, string contextData, AsyncCallback callback, object state)
@@ -224,18 +224,31 @@ namespace Microsoft.Lync.Model.Conversation
                 sentContextData.Add(sent);
             }
             Raise(ContextDataSent, sent);
-            return Complete(callback, state);
+            return Complete(callback, state, false);
         }
 
         /// <summary>
-        /// Ends a send begun by either Begin method of this conversation.
+        /// Ends a send begun by BeginSendContextData of this conversation.
         /// </summary>
         public void EndSendContextData(IAsyncResult asyncResult)
         {
+            End(asyncResult, false);
+        }
+
+        /// <summary>
+        /// Ends a send begun by BeginSendInitialContext of this conversation.
+        /// </summary>
+        public void EndSendInitialContext(IAsyncResult asyncResult)
+        {
+            End(asyncResult, true);
+        }
+
+        private void End(IAsyncResult asyncResult, bool initialContext)
+        {
             SendResult result = asyncResult as SendResult;
-            if (result == null || result.Conversation != this)
+            if (result == null || result.Conversation != this || result.InitialContext != initialContext)
             {
-                throw new ArgumentException("Not a send of this conversation.", "asyncResult");
+                throw new ArgumentException("Not a send of this conversation begun by the matching method.", "asyncResult");
             }
         }
 
@@ -309,9 +322,9 @@ namespace Microsoft.Lync.Model.Conversation
             }
         }
 
-        private IAsyncResult Complete(AsyncCallback callback, object state)
+        private IAsyncResult Complete(AsyncCallback callback, object state, bool initialContext)
         {
-            SendResult result = new SendResult(this, state);
+            SendResult result = new SendResult(this, state, initialContext);
             if (callback != null)
             {
                 callback(result);
@@ -331,13 +344,16 @@ namespace Microsoft.Lync.Model.Conversation
         {
             private readonly ManualResetEvent done = new ManualResetEvent(true);
 
-            public SendResult(Conversation conversation, object state)
+            public SendResult(Conversation conversation, object state, bool initialContext)
             {
                 Conversation = conversation;
                 AsyncState = state;
+                InitialContext = initialContext;
             }
 
             public Conversation Conversation { get; private set; }
+
+            public bool InitialContext { get; private set; }
 
             public object AsyncState { get; private set; }
 

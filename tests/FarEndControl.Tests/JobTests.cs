@@ -1,4 +1,6 @@
+using System;
 using System.Configuration;
+using System.IO;
 using System.Linq;
 using Microsoft.Lync.Model;
 using Microsoft.Lync.Model.Conversation;
@@ -33,6 +35,32 @@ public class JobTests
             // The Orbit, not the Colossus, was taken: it has no remote toggle.
             Assert.False(h.Manager.IsDeviceSupportRemoteToggle());
         }
+
+        // A devices setting that is no number leaves the program running without cameras.
+        string config = Path.Combine(Path.GetTempPath(), "FarEndControl.Tests.baddevices.config");
+        File.WriteAllText(config, File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile).Replace("\"devices\" value=\"2103\"", "\"devices\" value=\"Colossus\""));
+        AppDomainSetup setup = new AppDomainSetup();
+        setup.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
+        setup.ConfigurationFile = config;
+        AppDomain domain = AppDomain.CreateDomain("bad devices setting", null, setup);
+        try
+        {
+            domain.DoCallBack(StartWithoutCameras);
+            Assert.Equal(false, domain.GetData("supported"));
+        }
+        finally
+        {
+            AppDomain.Unload(domain);
+            File.Delete(config);
+        }
+    }
+
+    private static void StartWithoutCameras()
+    {
+        using (Harness h = new Harness())
+        {
+            AppDomain.CurrentDomain.SetData("supported", h.Manager.Initialized && h.Manager.IsSupportedCamera());
+        }
     }
 
     [Fact]
@@ -53,6 +81,12 @@ public class JobTests
             h.Manager.HandlePTZRequest(CameraPTZType.ZoomOut, MoveType.Start);
             Assert.True(Harness.WaitFor(() => Camera.Zoom(5) == 100));
             h.Manager.HandlePTZRequest(CameraPTZType.ZoomOut, MoveType.Stop);
+
+            // The client dropping its camera mid-zoom leaves the running zoom on its camera.
+            h.Manager.HandlePTZRequest(CameraPTZType.ZoomIn, MoveType.Start);
+            Assert.True(Harness.WaitFor(() => Camera.Zoom(5) > 100));
+            h.Client.DeviceManager.SetActiveVideoDevice(null);
+            Assert.True(Harness.WaitFor(() => Camera.Zoom(5) == 200));
         }
     }
 
@@ -78,6 +112,11 @@ public class JobTests
             h.Client.DeviceManager.SetActiveVideoDevice(null);
             Assert.True(h.Has("ShowWindowChanged:False"));
             Assert.True(h.Has("DeviceStateChanged:False"));
+
+            // A camera going while the client has none.
+            h.Clear();
+            Assert.Equal(0, Camera.UnplugCamera(5, 1));
+            Assert.True(h.WaitForEvent("DeviceStateChanged:False"));
         }
     }
 
@@ -96,6 +135,11 @@ public class JobTests
             Assert.True(ack.IsSupportFEC);
             Assert.True(h.Has("ShowWindowChanged:True"));
             Assert.True(h.Manager.CanEnableRemoteToggle());
+
+            // The initial context is ended as it was begun.
+            ContextDataWrapper wrapper = new ContextDataWrapper(h.Manager.GetActiveConversationInfo(), Harness.AppId);
+            Assert.True(wrapper.SendInitialContextMessage());
+            wrapper.Deinitialize();
         }
     }
 

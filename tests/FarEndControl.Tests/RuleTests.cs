@@ -72,9 +72,9 @@ public class RuleTests
     [Fact]
     public void SupportedProductIdsAndTheDefaultCameraByKeywordOrName()
     {
-        using (Harness h = new Harness("1,2102,Cam One;2,2103,Cam Two;3,2131,USB Video Device", "Cam One"))
+        using (Harness h = new Harness("4,2200,Cam Four;1,2102,Cam One;2,2103,Cam Two;3,2131,USB Video Device", "Cam One"))
         {
-            // 2102 is below the configured 2103, so it was never enumerated.
+            // 2102 is below the configured 2103, so it was never enumerated. 2200 has no keyword.
             Assert.False(h.Manager.CanEnablePTZ());
 
             h.Client.DeviceManager.SetActiveVideoDevice("Cam Two");
@@ -86,6 +86,9 @@ public class RuleTests
 
             h.Client.DeviceManager.SetActiveVideoDevice("Cam One");
             Assert.False(h.Manager.IsSupportedCamera());
+
+            h.Client.DeviceManager.SetActiveVideoDevice("Cam Four");
+            Assert.True(h.Manager.IsSupportedCamera());
         }
     }
 
@@ -154,6 +157,12 @@ public class RuleTests
             Assert.True(h.Has("CallEnded"));
             Assert.True(h.WaitForEvent("UpdateToggleEvent:False"));
             Assert.False(h.Manager.CanEnableRemoteToggle());
+
+            // The delayed toggle update comes after the call is gone.
+            Harness.FarEnd(call, ContextDataType.SupportsFEC, true);
+            h.Clear();
+            h.Client.ConversationManager.RemoveConversation(call);
+            Assert.True(h.WaitForEvent("UpdateToggleEvent:False"));
         }
     }
 
