@@ -83,7 +83,7 @@ namespace ucplugin
         private delegate void SetStatusBarTextDelegate(string message, bool showIcon);
         private delegate void ShowWindowDelegate(bool show);
         private delegate void UpdateAllowRemoteCBDelegate(bool isChecked);
-        private delegate void UpdateButtonStyleDelegate(bool remote);
+        private delegate void UpdateButtonStyleDelegate(bool isLocal);
         private delegate void UpdateCameraNameDelegate(string cameraname);
         private delegate void UpdateEnableRemoteCBDelegate(bool isChecked);
         private delegate void UpdatePTZDelegate(bool enable);
@@ -721,10 +721,9 @@ namespace ucplugin
         }
 
         /// <summary>
-        /// The remote parameter receives Toggle, where true means local, so true selects the
-        /// default style and the local tray icon.
+        /// isLocal receives Toggle, so true selects the default style and the local tray icon.
         /// </summary>
-        void UpdateButtonStyle(bool remote)
+        void UpdateButtonStyle(bool isLocal)
         {
             if ((notificationIcon == null) || (rd == null))
             {
@@ -732,7 +731,7 @@ namespace ucplugin
             }
             try
             {
-                if (remote)
+                if (isLocal)
                 {
                     ptzControl.RemoteToggle.Style = (Style)rd["RemoteToggleStyle"];
                     notificationIcon.Icon = iconLocal;
