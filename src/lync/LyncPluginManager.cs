@@ -378,7 +378,7 @@ namespace ucplugin.lync
         }
 
         /// <summary>
-        /// Zoom goes to the fourth value returned by GetZoomRanges, but only when the query
+        /// Zoom goes to the default value returned by GetZoomRanges, but only when the query
         /// succeeds; pan and tilt are reset either way. Allowing remote control is switched on and
         /// marked dirty so that it gets saved later.
         /// </summary>
@@ -386,17 +386,17 @@ namespace ucplugin.lync
         {
             try
             {
-                int buffer1 = 0;
-                int buffer2 = 0;
-                int buffer3 = 0;
-                int buffer4 = 0;
+                int min = 0;
+                int max = 0;
+                int step = 0;
+                int def = 0;
 
                 if (deviceManager != null)
                 {
-                    bool success = deviceManager.GetZoomRanges(ref buffer1, ref buffer2, ref buffer3, ref buffer4);
+                    bool success = deviceManager.GetZoomRanges(ref min, ref max, ref step, ref def);
                     if (success)
                     {
-                        deviceManager.SetZoomValue(buffer4);
+                        deviceManager.SetZoomValue(def);
                     }
                     deviceManager.HandlePTZRequest(CameraPTZType.ResetPanTilt);
                 }
