@@ -330,7 +330,7 @@ namespace ucplugin.lync
         /// <summary>
         /// The goodbye check: valid, Active and the far end has answered.
         /// </summary>
-        public bool CanSendContextData2()
+        public bool CanSendGoodbye()
         {
             return IsValid && Conversation.State == ConversationState.Active && HasReceivedInitialRemoteData;
         }

@@ -548,7 +548,7 @@ namespace ucplugin.lync
                     idsCleared.Add(ci.Id);
 
                     //send good bye to the remote side.
-                    if (ci.CanSendContextData2())
+                    if (ci.CanSendGoodbye())
                     {
                         ci.SendContextData(true, ContextDataType.GoodBye);
                     }
