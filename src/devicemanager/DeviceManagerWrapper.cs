@@ -106,12 +106,12 @@ namespace ucplugin.devicemanager
             SupportedDevices = supportedDevices;
 
             // create pid name dictionary
-            CustomConfigSection konfigSection = ConfigurationManager.GetSection("devicePidNameMap") as CustomConfigSection;
+            CustomConfigSection configSection = ConfigurationManager.GetSection("devicePidNameMap") as CustomConfigSection;
 
-            if (konfigSection != null)
+            if (configSection != null)
             {
                 int deviceId = 0;
-                foreach (CustomConfigInstanceElement iElement in konfigSection.Instances)
+                foreach (CustomConfigInstanceElement iElement in configSection.Instances)
                 {
                     // The first argument is a 1-based running index used only inside the map. It
                     // is not a native device id.
