@@ -242,7 +242,7 @@ namespace ucplugin
                     iconRemote = new System.Drawing.Icon(sriRemote.Stream);
                     if ((iconLocal != null) && (iconRemote != null))
                     {
-                        string tooltip = "Far End Control for " + ConfigurationManager.AppSettings["clientdescription"] as String;
+                        string tooltip = "Far End Control for " + ConfigurationManager.AppSettings["clientdescription"];
                         notificationIcon.Icon = iconLocal;
                         notificationIcon.Visible = true;
                         notificationIcon.Text = tooltip;

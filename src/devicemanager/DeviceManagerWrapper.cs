@@ -1112,7 +1112,7 @@ namespace ucplugin.devicemanager
                 // step before it is clamped. For example, with curr 130 and step 25, zooming in
                 // gives 155, which snaps to 150. The result is then clamped to min and max, for
                 // example 100 to 500. A step of 0 throws DivideByZeroException.
-                pos = (int)System.Math.Floor((double)(curr / step) * step);
+                pos = (curr / step) * step;
 
                 if (pos > max)
                 {

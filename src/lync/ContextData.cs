@@ -92,8 +92,7 @@ namespace ucplugin.lync
         {
             // The name-less overload leaves Name null; set it afterwards when the peer needs a
             // display name.
-            string id = GuidUtil.GenerateGuid(true);
-            Id = id;
+            Id = GuidUtil.GenerateGuid(true);
             Sender = sender;
             Recipient = recipient;
             Message = message;

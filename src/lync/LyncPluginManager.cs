@@ -1752,8 +1752,7 @@ namespace ucplugin.lync
                 ConversationInfo ci = GetActiveConversationInfo();
                 if (null != ci)
                 {
-                    string retval = ci.ToggleSelectedUser(ref isLocal);
-                    return retval;
+                    return ci.ToggleSelectedUser(ref isLocal);
                 }
                 return "Local";
             }
